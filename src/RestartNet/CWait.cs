@@ -101,9 +101,9 @@ namespace RestartNet {
             if (esc) {
                 oStgsMain = RestartNet.oStgsMain;
                 oWait = new ContextMenuStrip();
-                RestartNet.dcCMenuCancel.Add(oWait, ToolStripDropDownCloseReason.AppClicked,
+                RestartNet.dcCMenuCancel.Add(oWait, new[] { ToolStripDropDownCloseReason.AppClicked,
                     ToolStripDropDownCloseReason.AppFocusChange, ToolStripDropDownCloseReason.ItemClicked,
-                    ToolStripDropDownCloseReason.Keyboard);
+                    ToolStripDropDownCloseReason.Keyboard });
                 oWait.ForeColor = oStgsMain.oWaitForeColor;
                 oWait.BackColor = oStgsMain.oWaitBackColor;
                 oWait.Closing += RestartNet.ContextMenuClosing;

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 using Microsoft.Win32;
 
-using CSettings;
+using static RestartNet.CSettings;
 
 namespace RestartNet
 {

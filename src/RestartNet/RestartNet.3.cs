@@ -255,7 +255,7 @@ namespace RestartNet
 				if (eCmd != ECommand.None)
 				{
 					oMenu.Close();
-					bExecuteCommand(eCmd, (string)oaArg[1], (string)oaArg[2]);
+					bExecuteCommand(eCmd, (string)oaArg[1], (string)oaArg[2], ENetState.Any);
 				}
 				return;
 			}

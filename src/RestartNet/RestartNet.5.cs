@@ -600,8 +600,8 @@ using Microsoft.WindowsAPICodePack.Net;
                 oMo = oGetManagementObject(oCmcMna, sGuid);
 
                 // The stored interface state is refreshed only when a condition has to be checked.
-                // With ENetState.None, bNetState returns true without reading it.
-                if (eNetS != ENetState.None) UpdateInterface(sGuid, oMo);
+                // With ENetState.Any, bNetState returns true without reading it.
+                if (eNetS != ENetState.Any) UpdateInterface(sGuid, oMo);
                 // bIP4of6notFilled is always false here, so conditions are combined in OR mode and
                 // logged with the "|" joiner.
                 bNetOK = bNetState(sGuid, eNetS, out eNetResult, bIP4of6notFilled);
@@ -689,9 +689,9 @@ using Microsoft.WindowsAPICodePack.Net;
                     {
                         loLog.RemoveAt(0);
                     }
-                    // Was means the command was not run, because the condition or the confirmation
-                    // did not allow it.
-                    var eResume = bNetOK ? (sReturn == null ? EResume.Success : EResume.Fail) : EResume.Was;
+                    // NoAction means the command was not run, because the condition or the
+                    // confirmation did not allow it.
+                    var eResume = bNetOK ? (sReturn == null ? EResume.Success : EResume.Fail) : EResume.NoAction;
                     loLog.Add(new CResumeLog { dtDate = DateTime.Now, eNetResult = eNetResult, eResume = eResume });
                 }
             }
@@ -701,7 +701,7 @@ using Microsoft.WindowsAPICodePack.Net;
         static bool bNetState(string sGuid, ENetState eNetSt, out ENetState eNetResult, bool bAnd)
         {
             eNetResult = ENetState.Any;
-            if (eNetSt == ENetState.None)
+            if (eNetSt == ENetState.Any)
             {
                 return true;
             }

@@ -211,7 +211,7 @@ namespace RestartNet {
 			// オプションが GUID の場合は、メニューを表示しない
 			if (sIfGuid != null && eCommand != ECommand.None && eCommand != ECommand.Resume) {
 				// For Restart, the network state is taken before the delay.
-				ENetState eState = eCommand == ECommand.Restart ? eNetState () : ENetState.EssentialOff;
+				ENetState eState = eCommand == ECommand.Restart ? eNetState () : ENetState.Any;
 
 				// 経過時間を考慮しつつ指定時間経過するまでスリープ
 				// 起動の際は、経過時間を考慮していないので注意
@@ -594,7 +594,7 @@ namespace RestartNet {
 					if (eCommand == ECommand.Restart) {
 						eState = eNetState ();
 					} else {
-						eState = ENetState.EssentialOff;
+						eState = ENetState.Any;
 					}
 					iReturn = bExecuteCommand (eCommand, sIfGuidBra, sIfDescription, eState) ? ciNoError : ciExecuteError;
 				}
