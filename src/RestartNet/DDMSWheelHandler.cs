@@ -37,20 +37,39 @@ namespace RestartNet {
 			if (m.Msg != ciWmMouseWheel || dPolarityAndSensitivity == 0 || oFilter == null) {
 				return false;
 			}
-			Control oC = Control.FromChildHandle (m.HWnd);
-			while (oC != null && !(oC is ToolStripDropDownMenu)) {
-				oC = oC.Parent;
+			// The message's window and coordinates differ between Windows and Mono, so the open
+			// drop-down under the pointer is looked up from the program's menus.
+			ToolStripDropDown oDD = null;
+			foreach (ContextMenuStrip oCms in RestartNet.dcCMenuCancel.Keys) {
+				oDD = oDropDownAt (oCms, Control.MousePosition) ?? oDD;
 			}
-			if (oC == null || !oC.Visible) {
+			if (oDD == null) {
 				return false;
 			}
 			// WParam の上位ワードが符号付きの回転量
 			int iDelta = (short)(((long)m.WParam >> 16) & 0xFFFF);
-			Rectangle oWa = Screen.FromControl (oC).WorkingArea;
-			int iTop = oC.Top + (int)Math.Round (iDelta * dPolarityAndSensitivity);
-			int iLimit = oWa.Bottom - oC.Height;
-			oC.Top = Math.Max (Math.Min (oWa.Top, iLimit), Math.Min (Math.Max (oWa.Top, iLimit), iTop));
+			Rectangle oWa = Screen.FromControl (oDD).WorkingArea;
+			int iTop = oDD.Top + (int)Math.Round (iDelta * dPolarityAndSensitivity);
+			int iLimit = oWa.Bottom - oDD.Height;
+			oDD.Top = Math.Max (Math.Min (oWa.Top, iLimit), Math.Min (Math.Max (oWa.Top, iLimit), iTop));
 			return true;
+		}
+
+		/// <summary>The deepest open drop-down at oP, from oDD down through its open submenus.</summary>
+		private static ToolStripDropDown oDropDownAt (ToolStripDropDown oDD, Point oP) {
+			if (!oDD.Visible) {
+				return null;
+			}
+			foreach (ToolStripItem oItem in oDD.Items) {
+				ToolStripMenuItem oMi = oItem as ToolStripMenuItem;
+				if (oMi != null && oMi.HasDropDownItems && oMi.DropDown.Visible) {
+					ToolStripDropDown oSub = oDropDownAt (oMi.DropDown, oP);
+					if (oSub != null) {
+						return oSub;
+					}
+				}
+			}
+			return oDD.Bounds.Contains (oP) ? oDD : null;
 		}
 	}
 }
