@@ -31,11 +31,12 @@ namespace Tests {
 
 		[Fact]
 		public void J5_SourceIsCreatedThenDeleted () {
-			Assert.False (EventLog.SourceExists ("RestartNet"));
+			H.Reset ();
+			bool bBefore = EventLog.SourceExists ("RestartNet");
 			Assert.Equal (0, H.Run ("source", "-nm"));
-			Assert.True (EventLog.SourceExists ("RestartNet"));
+			Assert.NotEqual (bBefore, EventLog.SourceExists ("RestartNet"));
 			Assert.Equal (0, H.Run ("so", "-nm"));
-			Assert.False (EventLog.SourceExists ("RestartNet"));
+			Assert.Equal (bBefore, EventLog.SourceExists ("RestartNet"));
 		}
 
 		[Fact]

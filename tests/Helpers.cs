@@ -113,6 +113,8 @@ namespace Tests {
 			Set ("eCommand", E ("ECommand", "None"));
 			Set ("eMenuUpdate", E ("EMenuUpdate", "None"));
 			Set ("loLog", Activator.CreateInstance (Get ("loLog").GetType ()));
+			Set ("dtStart", DateTime.Now);
+			Set ("iMyPid", Process.GetCurrentProcess ().Id);
 			CWait.oWait = null;
 		}
 
@@ -122,6 +124,9 @@ namespace Tests {
 		/// </summary>
 		internal static void Start (string sCommand = "None", string sGuid = null, bool bOnDemand = false, bool bExpert = false) {
 			Reset ();
+			if (!File.Exists (sRepo)) {
+				WriteRepo (Three ());
+			}
 			Set ("eCommand", E ("ECommand", sCommand));
 			Set ("bOnDemand", bOnDemand);
 			Set ("bExpert", bExpert);
@@ -147,7 +152,7 @@ namespace Tests {
 			StringBuilder oSb = new StringBuilder ("<repository><namespace name=\"root\\StandardCimv2\"><class name=\"MSFT_NetAdapter\">");
 			oSb.Append (sProps ("InterfaceGuid", "InterfaceDescription", "Name", "MediaConnectState:uint32", "AdminLocked:boolean", "NetworkAddresses:string[]", "PNPDeviceID", "OtherPortType", "PortType:uint32", "RequestedSpeed:uint64", "UsageRestriction:uint32"));
 			foreach (CAdapter o in aoAd) {
-				oSb.Append (sInst ("InterfaceGuid", o.sGuid, "InterfaceDescription", o.sDesc, "Name", o.sDesc, "MediaConnectState", o.iMedia.ToString (),
+				oSb.Append (sInst ("InterfaceGuid", o.sGuid, "InterfaceDescription", o.sDesc, "Name", "Conn " + o.sGuid.Substring (35, 2), "MediaConnectState", o.iMedia.ToString (),
 					"AdminLocked", o.bLocked ? "true" : "false", "NetworkAddresses", "<item>00155D" + o.sGuid.Substring (31, 6) + "</item>", "PNPDeviceID", sDev (o)));
 			}
 			oSb.Append ("</class><class name=\"CIM_NetworkPort\">" + sProps ("DeviceID", "Name"));
