@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Library;
+using RestartNet;
+using Xunit;
+
+namespace Tests {
+	/// <summary>J9 (copy of a menu as text) and J10 (the event log view).</summary>
+	public class LogAndCopyTests {
+		private static string[] Copy (ContextMenuStrip oM) {
+			List<string> ls = new List<string> ();
+			foreach (ToolStripItem o in oM.Items) {
+				CCopyMenu.Copy (0, o, oM.ShowCheckMargin, ls);
+			}
+			return string.Join ("\r\n", ls).Split (new[] { "\r\n" }, StringSplitOptions.None);
+		}
+
+		[Fact]
+		public void J9_MenuIsCopiedAsTheCopySettingsSay () {
+			H.Start (bOnDemand: true);
+			ContextMenuStrip oM = new ContextMenuStrip { ShowCheckMargin = true };
+			oM.Items.Add ("Title && more");
+			oM.Items.Add ("&Off").Enabled = false;
+			ToolStripMenuItem oChk = (ToolStripMenuItem)oM.Items.Add ("Checked");
+			oChk.Checked = true;
+			oChk.ToolTipText = "tip1\r\ntip2";
+			oM.Items.Add (new ToolStripSeparator ());
+			((ToolStripMenuItem)oM.Items.Add ("Sub")).DropDownItems.Add ("Child");
+
+			CSettings.CMenuCopy oCopy = H.oStgs.oMenuCopy;
+			oCopy.sDepthLevel = "N{0}: ";
+			oCopy.sDisabled = "[d]";
+			oCopy.saCheckState = new[] { "[ ]", "[i]", "[c]" };
+			oCopy.sSeparator = "---";
+			oCopy.sTooltip = "§ ";
+			Assert.Equal (new[] { "0: [ ]Title & more", "0: [d][ ]Off", "0: [c]Checked", "0: § tip1", "0: § tip2", "0: ---", "0: [ ]Sub", "1: Child" }, Copy (oM));
+
+			oCopy.sDepthLevel = "C  ❖[{0}]";
+			oCopy.sDisabled = null;
+			oCopy.sSeparator = null;
+			oCopy.sTooltip = null;
+			oCopy.saCheckState = new string[] { null, null, null };
+			Assert.Equal (new[] { "[0]Title & more", "[0]Checked", "[0]Sub", "  [1]Child" }, Copy (oM));
+			oCopy.sDepthLevel = "R\t";
+			Assert.Equal ("\tChild", Copy (oM).Last ());
+			// A setting without its delimiter is refused and the last one stays.
+			oCopy.sDepthLevel = "C  [{0}]";
+			Assert.Equal ("R\t", oCopy.sDepthLevel);
+		}
+
+		/// <summary>WriteLog's entries, newest iLogItemsMax, merged with the System log's power entries when set.</summary>
+		[Fact]
+		public void J10_EventLogViewShowsTheNewestEntries () {
+			H.Start (bOnDemand: true);
+			if (!EventLog.SourceExists ("RestartNet")) {
+				EventLog.CreateEventSource ("RestartNet", "Application");
+			}
+			const string csPower = "Microsoft-Windows-Power-Troubleshooter";
+			if (!EventLog.SourceExists (csPower)) {
+				EventLog.CreateEventSource (csPower, "System");
+			}
+			H.Set ("bLog", true);
+			H.oStgs.iLogItemsMax = 3;
+			H.oStgs.bSysResumeLog = false;
+			string sRun = "run " + DateTime.Now.Ticks + " ";
+			for (int i = 1; i <= 5; i++) {
+				H.Call ("WriteLog", sRun + i + "\r\nsecond line");
+			}
+			Assert.Equal (new[] { sRun + "3", sRun + "4", sRun + "5" }, ShowEventLog ().Skip (1).Select (s => s.Substring (s.IndexOf ("run "))));
+
+			Thread.Sleep (1100);
+			EventLog.WriteEntry (csPower, "The system has returned from a low power state.");
+			H.oStgs.bSysResumeLog = true;
+			string[] sa = ShowEventLog ();
+			Assert.Equal (4, sa.Length);
+			Assert.EndsWith (sRun + "4", sa [1]);
+			Assert.EndsWith ("The system has returned from a low power state.", sa [3]);
+			ContextMenuStrip oLog = (ContextMenuStrip)H.Get ("oEventLog");
+			Assert.True (((ToolStripMenuItem)oLog.Items [3]).Checked);
+		}
+
+		/// <summary>ShowEventLog as the menu calls it, with the message loop turning until the view is shown.</summary>
+		private static string[] ShowEventLog () {
+			H.Set ("oEventLog", null);
+			H.Call ("ShowEventLog", true);
+			DateTime dtEnd = DateTime.Now.AddSeconds (20);
+			ContextMenuStrip oLog = null;
+			while ((oLog = (ContextMenuStrip)H.Get ("oEventLog")) == null && DateTime.Now < dtEnd) {
+				Application.DoEvents ();
+				Thread.Sleep (20);
+			}
+			Assert.NotNull (oLog);
+			return H.Texts (oLog.Items);
+		}
+	}
+}
