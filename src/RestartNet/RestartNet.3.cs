@@ -507,7 +507,12 @@ namespace RestartNet
 				Process oProcess;
 				// Opens the file with its associated viewer. The viewer's process name is
 				// reported, and the process handle is released straight away.
-				oProcess = Process.Start(sHelp);
+				// Mono's shell execute on Unix starts only executables, so the document is handed
+				// to xdg-open, as the Windows shell hands it to its viewer.
+				if (Environment.OSVersion.Platform == PlatformID.Unix && File.Exists(sHelp))
+					oProcess = Process.Start("xdg-open", "\"" + sHelp + "\"");
+				else
+					oProcess = Process.Start(sHelp);
 				sViewer = oProcess.ProcessName;
 				oProcess.Dispose();
 				sError = "";
