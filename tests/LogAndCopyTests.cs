@@ -50,6 +50,12 @@ namespace Tests {
 			// A setting without its delimiter is refused and the last one stays.
 			oCopy.sDepthLevel = "C  [{0}]";
 			Assert.Equal ("R\t", oCopy.sDepthLevel);
+
+			// A middle click on a menu's title copies the menu to the clipboard.
+			H.Call ("InitDisp", "Title", false);
+			H.oDisp.Items.Add ("Value: 1");
+			H.Call ("TitleMouseUp", H.oDisp.Items [0], new MouseEventArgs (MouseButtons.Middle, 1, 0, 0, 0));
+			Assert.Equal ("Title\r\nValue: 1\r\n", Clipboard.GetText ());
 		}
 
 		/// <summary>WriteLog's entries, newest iLogItemsMax, merged with the System log's power entries when set.</summary>
