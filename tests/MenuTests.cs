@@ -34,7 +34,7 @@ namespace Tests {
 			H.Click ("oMenuGuidSelectClicked", oWireless);
 			Assert.Equal ("Error", H.Status (H.G2));
 			Assert.Equal ("OK", H.Status (H.G1));
-			Assert.Equal (H.G2, Clipboard.GetText ());
+			Assert.Equal (H.G2.Trim ('{', '}'), Clipboard.GetText ());
 			Assert.Equal (0, H.Get ("iReturn"));
 		}
 
