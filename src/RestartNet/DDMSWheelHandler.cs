@@ -34,7 +34,7 @@ namespace RestartNet {
 		}
 
 		public bool PreFilterMessage (ref Message m) {
-			if (m.Msg != ciWmMouseWheel || dPolarityAndSensitivity == 0 || oFilter == null) {
+			if (m.Msg != ciWmMouseWheel || dPolarityAndSensitivity == 0) {
 				return false;
 			}
 			// The message's window and coordinates differ between Windows and Mono, so the open
