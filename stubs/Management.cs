@@ -113,12 +113,7 @@ namespace System.Management {
 		/// <summary>A value boxed as WMI boxes its CIM type; an absent value is null.</summary>
 		internal static object oValue (XmlElement oCls, XmlElement oInst, string sName) {
 			XmlElement oProp = (XmlElement)oCls.SelectSingleNode ("property[@name='" + sName + "']");
-			XmlElement oVal = null;
-			foreach (XmlElement oV in oInst.SelectNodes ("value")) {
-				if (oV.GetAttribute ("name") == sName) {
-					oVal = oV;
-				}
-			}
+			XmlElement oVal = oValueElement (oInst, sName);
 			if (oVal == null) {
 				return null;
 			}
@@ -146,13 +141,13 @@ namespace System.Management {
 			}
 		}
 
+		/// <summary>The instance's value element of the property, or null.</summary>
+		private static XmlElement oValueElement (XmlElement oInst, string sName) {
+			return (XmlElement)oInst.SelectSingleNode ("value[@name='" + sName + "']");
+		}
+
 		internal static void SetValue (XmlElement oInst, string sName, string sText) {
-			XmlElement oVal = null;
-			foreach (XmlElement oV in oInst.SelectNodes ("value")) {
-				if (oV.GetAttribute ("name") == sName) {
-					oVal = oV;
-				}
-			}
+			XmlElement oVal = oValueElement (oInst, sName);
 			if (oVal == null) {
 				oVal = oInst.OwnerDocument.CreateElement ("value");
 				oVal.SetAttribute ("name", sName);
@@ -221,7 +216,7 @@ namespace System.Management {
 				SetDevice (oDoc, sDevId, "OK");
 				break;
 			case "Restart":
-				SetDevice (oDoc, sDevId, "Error");
+				// Disabled and enabled again: the link is down, the device is back.
 				CRepository.SetValue (oInst, "MediaConnectState", "2");
 				SetDevice (oDoc, sDevId, "OK");
 				break;
