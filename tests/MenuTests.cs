@@ -162,6 +162,23 @@ namespace Tests {
 		}
 
 		[Fact]
+		public void J8_SamplesMaxRebuildsTheExpertIdSamples () {
+			H.WriteRepo (H.Three ());
+			H.DeleteSettings ();
+			H.Start (bOnDemand: true, bExpert: true);
+			H.oExpert.bShowSampleIdSetting = true;
+			H.Call ("SetupOndemand");
+			H.Call ("MenuOndemandSetting");
+			ToolStripMenuItem oMax = (ToolStripMenuItem)H.Item (H.oMenu.Items, "識別設定の参考値最大数");
+			H.Click ("oMenuOndemandClicked", H.Item (oMax.DropDownItems, "5"));
+			Assert.Equal (5, H.oStgs.iIdSamplesMax);
+			ToolStripMenuItem oValueId = (ToolStripMenuItem)H.Item (H.oMenu.Items, "値のネットワーク識別");
+			ToolStripMenuItem oMna = (ToolStripMenuItem)H.Item (oValueId.DropDownItems, "MSFT_NetAdapter");
+			Assert.Equal (new[] { "Conn 01", "Conn 02", "Conn 03" }, H.Texts (((ToolStripMenuItem)H.Item (oMna.DropDownItems, "Name")).DropDownItems));
+			H.oMenu.Close ();
+		}
+
+		[Fact]
 		public void J11_WaitPopupShowsProgress () {
 			H.Start (bOnDemand: true);
 			H.oStgs.iWaitUpdateInterval = 0;

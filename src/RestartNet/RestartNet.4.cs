@@ -656,10 +656,11 @@ namespace RestartNet {
         loMenuExtend.Add(oToolStripMenuItem);
       }
       // This skips the fixed run of top-level items after the identifier entries, so iCount points
-      // at the next section. Each optional item adds one more.
+      // at the next section. The 12 include 必要な都度昇格, which an administrator does not get, so
+      // an administrator counts one less; the event log item adds one more.
       iCount += 12;
       if (bLogSource) {iCount++;}
-      if (bAdministrator) {iCount++;}
+      if (bAdministrator) {iCount--;}
       if (bExpert) {
         if (bInitial) {
           CWait.iCurrent += 2;
