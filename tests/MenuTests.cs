@@ -175,7 +175,6 @@ namespace Tests {
 			ToolStripMenuItem oValueId = (ToolStripMenuItem)H.Item (H.oMenu.Items, "値のネットワーク識別");
 			ToolStripMenuItem oMna = (ToolStripMenuItem)H.Item (oValueId.DropDownItems, "MSFT_NetAdapter");
 			Assert.Equal (new[] { "Conn 01", "Conn 02", "Conn 03" }, H.Texts (((ToolStripMenuItem)H.Item (oMna.DropDownItems, "Name")).DropDownItems));
-			H.oMenu.Close ();
 		}
 
 		[Fact]
