@@ -27,6 +27,10 @@ namespace Tests {
 			}
 			// The same options written rightly pass the parser: the unknown GUID then fails with 3.
 			Assert.Equal (3, H.Run ("-nm enable -de 0.1 -wait 0 {99999999-2222-3333-4444-555555555501}"));
+			// -acknowledge, as 設定を表示 lists it, is the long form of -ac.
+			H.Reset ();
+			Assert.True ((bool)H.Call ("bReadArgs", new object[] { new[] { "-acknowledge" } }));
+			Assert.True ((bool)H.Get ("bAcknowledge"));
 		}
 
 		[Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -50,6 +51,9 @@ namespace Tests {
 			// A setting without its delimiter is refused and the last one stays.
 			oCopy.sDepthLevel = "C  [{0}]";
 			Assert.Equal ("R\t", oCopy.sDepthLevel);
+			// So is an empty one, as a blank value in the settings file gives.
+			oCopy.sDepthLevel = "";
+			Assert.Equal ("R\t", oCopy.sDepthLevel);
 
 			// A middle click on a menu's title copies the menu to the clipboard.
 			H.Call ("InitDisp", "Title", false);
@@ -72,6 +76,19 @@ namespace Tests {
 			H.Set ("bLog", true);
 			H.oStgs.iLogItemsMax = 3;
 			H.oStgs.bSysResumeLog = false;
+			// With no entry of its own the view says so in a message box, closed here, and
+			// closes its wait popup.
+			using (EventLog oApp = new EventLog ("Application")) {
+				oApp.Clear ();
+			}
+			System.Windows.Forms.Timer oTimer = new System.Windows.Forms.Timer { Interval = 200 };
+			oTimer.Tick += (s, e) => Application.OpenForms.Cast<Form> ().ToList ().ForEach (f => f.Close ());
+			oTimer.Start ();
+			H.Call ("ShowEventLog", true);
+			WaitForWorkers ();
+			oTimer.Stop ();
+			Assert.False (CWait.oWait.Visible);
+
 			string sRun = "run " + DateTime.Now.Ticks + " ";
 			for (int i = 1; i <= 5; i++) {
 				H.Call ("WriteLog", sRun + i + "\r\nsecond line");
@@ -87,6 +104,20 @@ namespace Tests {
 			Assert.EndsWith ("The system has returned from a low power state.", sa [3]);
 			ContextMenuStrip oLog = (ContextMenuStrip)H.Get ("oEventLog");
 			Assert.True (((ToolStripMenuItem)oLog.Items [3]).Checked);
+
+			// Exit while the log is still being read waits for the reader and ends; a watchdog
+			// interrupts an exit that hangs.
+			Thread oTest = Thread.CurrentThread;
+			using (ManualResetEvent oDone = new ManualResetEvent (false)) {
+				new Thread (() => {
+					if (!oDone.WaitOne (20000)) {
+						oTest.Interrupt ();
+					}
+				}).Start ();
+				H.Call ("ShowEventLog", true);
+				H.Call ("ApplicationExit", null, EventArgs.Empty);
+				oDone.Set ();
+			}
 		}
 
 		/// <summary>ShowEventLog as the menu calls it, with the message loop turning until the view is shown.</summary>
@@ -100,7 +131,16 @@ namespace Tests {
 				Thread.Sleep (20);
 			}
 			Assert.NotNull (oLog);
+			WaitForWorkers ();
 			return H.Texts (oLog.Items);
+		}
+
+		/// <summary>Turns the message loop until the log worker and its status worker have ended.</summary>
+		private static void WaitForWorkers () {
+			BackgroundWorker oBk = (BackgroundWorker)H.Get ("oBkWorker"), oBkStatus = (BackgroundWorker)H.Get ("oBkStatus");
+			for (DateTime dt = DateTime.Now.AddSeconds (20); (oBk.IsBusy || oBkStatus.IsBusy) && DateTime.Now < dt; Thread.Sleep (20)) {
+				Application.DoEvents ();
+			}
 		}
 	}
 }

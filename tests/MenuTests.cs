@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Microsoft.WindowsAPICodePack.Net;
 using RestartNet;
 using Xunit;
@@ -67,6 +68,19 @@ namespace Tests {
 			H.Click ("oMenuResumeClicked", H.Item (H.oMenu.Items, "ネットワーク情報を表示"));
 			Assert.Contains ("Enabled: True", H.Texts (H.oDisp.Items));
 			Assert.Contains ("MediaConnectState: 2 (切断)", H.Texts (H.oDisp.Items));
+
+			// A restart that fails is kept in the history too.
+			H.WriteRepo (H.Three ().Skip (1).ToArray ());
+			H.Click ("oMenuResumeClicked", H.Item (H.oMenu.Items, "直ぐに強制的に実行"));
+			H.Click ("oMenuResumeClicked", H.Item (H.oMenu.Items, "履歴を表示"));
+			saLog = H.Texts (H.oDisp.Items);
+			Assert.EndsWith ("再起動 1 / 実行要求 2", saLog [1]);
+			Assert.EndsWith (" 未採取 失敗", saLog.Last ());
+
+			// Logoff ends the program and does not hold the session back.
+			SessionEndingEventArgs oEnd = new SessionEndingEventArgs (SessionEndReasons.Logoff);
+			H.Call ("SessionEnding", null, oEnd);
+			Assert.False (oEnd.Cancel);
 		}
 
 		[Fact]

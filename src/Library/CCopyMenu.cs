@@ -68,9 +68,10 @@ namespace Library {
         internal static string sDepth {
             get { return sDepth_; }
             set {
-                // null is accepted and means no depth prefix.
+                // null is accepted and means no depth prefix; an empty string has no type letter and
+                // is refused as an unknown type.
                 if (value != null) {
-                    switch (value[0]) {
+                    switch (value.Length > 0 ? value[0] : '\0') {
                     case 'R':
                         break;
                     case 'N': {

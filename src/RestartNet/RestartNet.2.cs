@@ -71,11 +71,14 @@ namespace RestartNet
 			if (oBkWorker != null) {
 				if (oBkWorker.IsBusy && oBkWorker.WorkerSupportsCancellation)
 					oBkWorker.CancelAsync();
-				// CancelAsync only sets a flag; this loop blocks the exit path until the worker's
-				// DoWork has returned, polling every 100 ms, so the worker is never disposed while
-				// running. If DoWork ignores CancellationPending, exit waits for its natural end.
-				while (oBkWorker.IsBusy)
+				// CancelAsync only sets a flag; this loop holds the exit path until the worker has
+				// ended, polling every 100 ms, so the worker is never disposed while running. IsBusy
+				// clears only when the completion posted to this thread runs, so the loop lets it
+				// run. If DoWork ignores CancellationPending, exit waits for its natural end.
+				while (oBkWorker.IsBusy) {
+					Application.DoEvents();
 					Thread.Sleep(100);
+				}
 				oBkWorker.Dispose();
 				oBkWorker = null;
 				oBkStatus.Dispose();
@@ -256,6 +259,7 @@ namespace RestartNet
 						bNoMessage = true;
 						break;
 					case "-aknowledge":
+					case "-acknowledge":
 					case "-ac":
 						bAcknowledge = true;
 						break;

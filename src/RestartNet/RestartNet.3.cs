@@ -506,15 +506,16 @@ namespace RestartNet
 			{
 				Process oProcess;
 				// Opens the file with its associated viewer. The viewer's process name is
-				// reported, and the process handle is released straight away.
+				// reported, and the process handle is released straight away. A viewer that is
+				// already running gets the file without a new process, and no name is reported.
 				// Mono's shell execute on Unix starts only executables, so the document is handed
 				// to xdg-open, as the Windows shell hands it to its viewer.
 				if (Environment.OSVersion.Platform == PlatformID.Unix && File.Exists(sHelp))
 					oProcess = Process.Start("xdg-open", "\"" + sHelp + "\"");
 				else
 					oProcess = Process.Start(sHelp);
-				sViewer = oProcess.ProcessName;
-				oProcess.Dispose();
+				sViewer = oProcess == null ? "" : oProcess.ProcessName;
+				if (oProcess != null) oProcess.Dispose();
 				sError = "";
 			}
 			catch (Exception oE)

@@ -127,6 +127,8 @@ namespace RestartNet {
             oToolStripDropDownMenu = (ToolStripDropDownMenu)oToolStripMenuItem.DropDown;
             oToolStripDropDownMenu.ShowImageMargin = false;
             oToolStripDropDownMenu.ShowImageMargin = false;
+            // A reused item already has the handler, so it is taken off before it is added.
+            oToolStripDropDownMenu.PreviewKeyDown -= DropDownMenuPreviewKeyDown;
             oToolStripDropDownMenu.PreviewKeyDown += DropDownMenuPreviewKeyDown;
             // Id プロパティ値のサンプル
             if (iSamplesMax > 0) {

@@ -112,6 +112,9 @@ using Microsoft.WindowsAPICodePack.Net;
                 oMiDD = (ToolStripDropDownMenu)oMi.DropDown;
                 oMiDD.ShowImageMargin = false;
                 oMiDD.ShowCheckMargin = false;
+                // A reused item has the handlers already, so they are taken off before they are added.
+                oMiDD.Closing -= ToolStripDropDownClosing;
+                oMiDD.PreviewKeyDown -= DropDownMenuPreviewKeyDown;
                 oMiDD.Closing += new ToolStripDropDownClosingEventHandler(ToolStripDropDownClosing);
                 oMiDD.PreviewKeyDown += new PreviewKeyDownEventHandler(DropDownMenuPreviewKeyDown);
                 if (bUpdate)
@@ -256,11 +259,13 @@ using Microsoft.WindowsAPICodePack.Net;
                     {
                         if ((string)oMo["Status"] == null)
                         {
+                            CWait.iCurrent+=oMClass.dcProperty.Count;
                             continue;
                         }
                         else
                         if ((sIfDevId = (string)oMo[oStgsMain.sIfDevIdProp]) == null)
                         {
+                            CWait.iCurrent+=oMClass.dcProperty.Count;
                             continue;
                         }
                         else
@@ -294,6 +299,7 @@ using Microsoft.WindowsAPICodePack.Net;
                     sGuid = (string)oMo[oMClass.oCmc.sGuidProp];
                     if (sGuid == null || sGuid.Length == 0 || !oStgsMain.dcInterface.TryGetValue(sGuid, out oInfo) || oInfo.eState != EState.Show)
                     {
+                        CWait.iCurrent+=oMClass.dcProperty.Count;
                         continue;
                     }
                 }
@@ -303,6 +309,7 @@ using Microsoft.WindowsAPICodePack.Net;
                 {
                     if (bHideNullId)
                     {
+                        CWait.iCurrent+=oMClass.dcProperty.Count;
                         continue;
                     }
                     sIdVal = oStgsExpert.sNullSign;
@@ -509,6 +516,8 @@ using Microsoft.WindowsAPICodePack.Net;
             oMiDD = (ToolStripDropDownMenu)oMi.DropDown;
             oMiDD.ShowImageMargin = false;
             oMiDD.ShowCheckMargin = (int)eMask != 0 && eMask != ENetState.Never;
+            // A rebuilt item already has the handler, so it is taken off before it is added.
+            oMiDD.PreviewKeyDown -= DropDownMenuPreviewKeyDown;
             oMiDD.PreviewKeyDown += new PreviewKeyDownEventHandler(DropDownMenuPreviewKeyDown);
             i = 0;
             foreach (KeyValuePair<string, CSettings.CInterface> kvpInterface in oStgsMain.dcInterface)
@@ -681,19 +690,20 @@ using Microsoft.WindowsAPICodePack.Net;
                         saCommand[(int)eCmd], sNetState(eNetS, bIP4of6notFilled), sNetState(eNetResult, default), bNetOK ? "実行" : "実行しない", sReturn == null ? "成功" : "失敗", sName
                     ));
                 }
-                if (eCommand == ECommand.Resume)
+            }
+            // A failed command is kept in the history too.
+            if (eCommand == ECommand.Resume)
+            {
+                // The resume history is a bounded queue: the oldest entry is dropped before a
+                // new one is added, so it never exceeds iLogItemsMax.
+                if (loLog.Count >= oStgsMain.iLogItemsMax)
                 {
-                    // The resume history is a bounded queue: the oldest entry is dropped before a
-                    // new one is added, so it never exceeds iLogItemsMax.
-                    if (loLog.Count >= oStgsMain.iLogItemsMax)
-                    {
-                        loLog.RemoveAt(0);
-                    }
-                    // NoAction means the command was not run, because the condition or the
-                    // confirmation did not allow it.
-                    var eResume = bNetOK ? (sReturn == null ? EResume.Success : EResume.Fail) : EResume.NoAction;
-                    loLog.Add(new CResumeLog { dtDate = DateTime.Now, eNetResult = eNetResult, eResume = eResume });
+                    loLog.RemoveAt(0);
                 }
+                // NoAction means the command was not run, because the condition or the
+                // confirmation did not allow it.
+                var eResume = bNetOK ? (sReturn == null ? EResume.Success : EResume.Fail) : EResume.NoAction;
+                loLog.Add(new CResumeLog { dtDate = DateTime.Now, eNetResult = eNetResult, eResume = eResume });
             }
             return sReturn == null;
         }

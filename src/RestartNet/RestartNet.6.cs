@@ -764,6 +764,7 @@ namespace RestartNet
 
             if (sBkWorkerError != null)
             {
+                CWait.Close();
                 MessageBox.Show(sBkWorkerError, sMyName + " イベントログ", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 return;
             }

@@ -815,8 +815,9 @@ namespace RestartNet {
 				sRunAs = string.Format ("{0}により終了します。\r\n{1}\r\npid: {2}, {3:yyyy/MM/dd (ddd) HH:mm:ss} 起動", sReason, sRunAs, iMyPid, dtStart);
 				WriteLog (sRunAs);
 			}
-			// Logs the reason and then ends the message loop through Application.Exit.
-			e.Cancel = true;
+			// Logs the reason and then ends the message loop through Application.Exit; the session
+			// is not held back.
+			e.Cancel = false;
 			Application.Exit ();
 		}
 	}
