@@ -104,6 +104,9 @@ namespace Tests {
 			Assert.EndsWith ("The system has returned from a low power state.", sa [3]);
 			ContextMenuStrip oLog = (ContextMenuStrip)H.Get ("oEventLog");
 			Assert.True (((ToolStripMenuItem)oLog.Items [3]).Checked);
+			// A refresh asked for while one runs is served by the running one.
+			H.Call ("ShowEventLog", true);
+			Assert.Equal (sa, ShowEventLog ());
 
 			// Exit while the log is still being read waits for the reader and ends; a watchdog
 			// interrupts an exit that hangs.

@@ -735,8 +735,10 @@ namespace RestartNet
                     oBkStatus.DoWork += oBkStatus_DoWork;
                 }
 
-                oBkWorker.RunWorkerAsync();
-                oBkStatus.RunWorkerAsync();
+                // A fetch still running serves this request too, and the status worker is started
+                // again only once its last run has ended.
+                if (!oBkWorker.IsBusy) oBkWorker.RunWorkerAsync();
+                if (!oBkStatus.IsBusy) oBkStatus.RunWorkerAsync();
             }
         }
 
