@@ -81,12 +81,14 @@ namespace Tests {
 			using (EventLog oApp = new EventLog ("Application")) {
 				oApp.Clear ();
 			}
+			bool bBox = false;
 			System.Windows.Forms.Timer oTimer = new System.Windows.Forms.Timer { Interval = 200 };
-			oTimer.Tick += (s, e) => Application.OpenForms.Cast<Form> ().ToList ().ForEach (f => f.Close ());
+			oTimer.Tick += (s, e) => Application.OpenForms.Cast<Form> ().ToList ().ForEach (f => { bBox = true; f.Close (); });
 			oTimer.Start ();
 			H.Call ("ShowEventLog", true);
 			WaitForWorkers ();
 			oTimer.Stop ();
+			Assert.True (bBox);
 			Assert.False (CWait.oWait.Visible);
 
 			string sRun = "run " + DateTime.Now.Ticks + " ";
@@ -108,19 +110,19 @@ namespace Tests {
 			H.Call ("ShowEventLog", true);
 			Assert.Equal (sa, ShowEventLog ());
 
-			// Exit while the log is still being read waits for the reader and ends; a watchdog
-			// interrupts an exit that hangs.
-			Thread oTest = Thread.CurrentThread;
-			using (ManualResetEvent oDone = new ManualResetEvent (false)) {
-				new Thread (() => {
-					if (!oDone.WaitOne (20000)) {
-						oTest.Interrupt ();
-					}
-				}).Start ();
-				H.Call ("ShowEventLog", true);
-				H.Call ("ApplicationExit", null, EventArgs.Empty);
-				oDone.Set ();
-			}
+			// Exit while the log is still being read cancels the reader and shows nothing: a handler
+			// put before the reader holds it until exit cancels, and a timer closes any message box.
+			BackgroundWorker oBk = (BackgroundWorker)H.Get ("oBkWorker");
+			DoWorkEventHandler oRead = (DoWorkEventHandler)Delegate.CreateDelegate (typeof (DoWorkEventHandler), H.T, "oBkWorkerPrepEventLog");
+			oBk.DoWork -= oRead;
+			oBk.DoWork += (s, e) => SpinWait.SpinUntil (() => oBk.CancellationPending, 20000);
+			oBk.DoWork += oRead;
+			bBox = false;
+			oTimer.Start ();
+			H.Call ("ShowEventLog", true);
+			H.Call ("ApplicationExit", null, EventArgs.Empty);
+			oTimer.Stop ();
+			Assert.False (bBox);
 		}
 
 		/// <summary>ShowEventLog as the menu calls it, with the message loop turning until the view is shown.</summary>

@@ -74,7 +74,8 @@ namespace RestartNet
 				// CancelAsync only sets a flag; this loop holds the exit path until the worker has
 				// ended, polling every 100 ms, so the worker is never disposed while running. IsBusy
 				// clears only when the completion posted to this thread runs, so the loop lets it
-				// run. If DoWork ignores CancellationPending, exit waits for its natural end.
+				// run. The reader stops at its next check of CancellationPending and marks the
+				// run cancelled, so the completion shows nothing.
 				while (oBkWorker.IsBusy) {
 					Application.DoEvents();
 					Thread.Sleep(100);

@@ -761,8 +761,9 @@ namespace RestartNet
         //フォームのスレッドで実行されるイベントハンドラ
         private static void oBkWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // A cancelled run shows nothing.
-            if (oBkWorker.CancellationPending) return;
+            // A cancelled run shows nothing. BackgroundWorker clears CancellationPending before
+            // this handler runs, so the run says so through e.Cancelled.
+            if (e.Cancelled) return;
 
             if (sBkWorkerError != null)
             {
@@ -867,7 +868,7 @@ namespace RestartNet
                     // progress, whether or not it matches the source.
                     for (int i = oLogEntryCollApp.Count - 1;  i >= 0;  --i)
                     {
-                        if (oBkWorker.CancellationPending) break;
+                        if (e.Cancel = oBkWorker.CancellationPending) break;
                         oBkWorker.ReportProgress(0, ++iCounter);
                         EventLogEntry oLogApp   = oLogEntryCollApp[i];
                         if (oLogApp.Source != csLogSource) continue;
@@ -888,6 +889,7 @@ namespace RestartNet
                         // opened yet.
                         if (oBkWorker.CancellationPending)
                         {
+                            e.Cancel = true;
                             oEvntLogApp.Dispose();
                             return;
                         }
@@ -906,7 +908,7 @@ namespace RestartNet
                             // Both logs are walked newest-first, so once the list is full and a
                             // system entry is older than the cutoff, every later system entry is
                             // older too and the scan can stop.
-                            if ((loLog.Count == iLogMax  &&  oLogSys.TimeGenerated < dtLast)  ||  oBkWorker.CancellationPending) break;
+                            if ((loLog.Count == iLogMax  &&  oLogSys.TimeGenerated < dtLast)  ||  (e.Cancel = oBkWorker.CancellationPending)) break;
 
                             oBkWorker.ReportProgress(0, ++iCounter);
                             if (oLogSys.Source != "Microsoft-Windows-Power-Troubleshooter") continue;
@@ -972,7 +974,7 @@ namespace RestartNet
                         // the oldest entry first and the newest last.
                         for (int i = iItems - 1;  i >= 0;  i--)
                         {
-                            if (oBkWorker.CancellationPending) break;
+                            if (e.Cancel = oBkWorker.CancellationPending) break;
 
                             oBkWorker.ReportProgress(0, ++iCounter);
                             EventLogEntry oLogApp   = loLog[i];
