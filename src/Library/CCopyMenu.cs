@@ -142,8 +142,8 @@ namespace Library {
             // The strip must be a ToolStripDropDownMenu or this cast throws. Its check margin
             // decides whether top-level items get check text.
             bool bChecked = ((ToolStripDropDownMenu)oToolStrip).ShowCheckMargin;
-            foreach (ToolStripItem tsm in oToolStrip.Items) {
-                Copy(0, tsm, bChecked, lsMenus);
+            foreach (ToolStripItem oItem in oToolStrip.Items) {
+                Copy(0, oItem, bChecked, lsMenus);
             }
             // The empty last entry makes the joined text end with a line break.
             lsMenus.Add("");
@@ -244,8 +244,8 @@ namespace Library {
                 bool bChk = ((ToolStripDropDownMenu)oTsm.DropDown).ShowCheckMargin;
                 // Submenus of disabled items are not copied.
                 if (oTsm.Enabled && oTsm.DropDownItems.Count > 0) {
-                    foreach (ToolStripItem ttt in oTsm.DropDownItems) {
-                        Copy(iDepth + 1, ttt, bChk, ls);
+                    foreach (ToolStripItem oChild in oTsm.DropDownItems) {
+                        Copy(iDepth + 1, oChild, bChk, ls);
                     }
                 }
             }

@@ -277,54 +277,51 @@ namespace RestartNet
                         oMenu.Close();
                         // With Shift held the result is the same as bShiftClickUpdate, and without
                         // Shift it is the opposite. A right click then flips the result again.
-                        bool bShowSelectNetwork = oStgsMain.bShiftClickUpdate == (oKeyData == Keys.Shift);
+                        bool bUpdate = oStgsMain.bShiftClickUpdate == (oKeyData == Keys.Shift);
                         if (bRightClick)
-                            bShowSelectNetwork = !bShowSelectNetwork;
-                        ShowSelectNetwork(bShowSelectNetwork);
+                            bUpdate = !bUpdate;
+                        ShowSelectNetwork(bUpdate);
                         return;
                     }
                 case EMenu.ShowValue:
                     {
                         oMenu.Close();
                         CSettings.CMClass oMClass = (CSettings.CMClass)oaTag[1];
-                        bool bWriteOnly = (bool)oaTag[2];
-                        // A true fourth Tag element forces the top-most view, so the click and
+                        bool bSelect = (bool)oaTag[2];
+                        // A true fourth Tag element forces fresh values, so the click and
                         // modifier rules are only applied when it is false.
-                        bool tCtrlOnTop = (bool)oaTag[3];
-                        bool bCtrlOnTop = tCtrlOnTop;
-                        if (!bCtrlOnTop)
+                        bool bUpdate = (bool)oaTag[3];
+                        if (!bUpdate)
                         {
-                            bool bShowPropertyValues = oStgsMain.bShiftClickUpdate == (oKeyData == Keys.Shift);
+                            bUpdate = oStgsMain.bShiftClickUpdate == (oKeyData == Keys.Shift);
                             if (bRightClick)
-                                bShowPropertyValues = !bShowPropertyValues;
-                            bCtrlOnTop = bShowPropertyValues;
+                                bUpdate = !bUpdate;
                         }
-                        ShowPropertyValues(oMClass, bCtrlOnTop, bWriteOnly);
+                        ShowPropertyValues(oMClass, bUpdate, bSelect);
                         return;
                     }
                 case EMenu.ShowEventLog:
                     {
                         oMenu.Close();
-                        bool tShowEventLog = (bool)oaTag[1];
-                        bool bShowEventLog = tShowEventLog;
-                        if (!bShowEventLog)
+                        bool bUpdate = (bool)oaTag[1];
+                        if (!bUpdate)
                         {
                             // This masks in Shift rather than testing for Shift alone, so Shift
                             // combined with Ctrl or Alt also counts here, unlike the other cases.
-                            bShowEventLog = oStgsMain.bShiftClickUpdate == ((Control.ModifierKeys & Keys.Shift) == Keys.Shift);
+                            bUpdate = oStgsMain.bShiftClickUpdate == ((Control.ModifierKeys & Keys.Shift) == Keys.Shift);
                             if (bRightClick)
-                                bShowEventLog = !bShowEventLog;
+                                bUpdate = !bUpdate;
                         }
-                        ShowEventLog(bShowEventLog);
+                        ShowEventLog(bUpdate);
                         return;
                     }
                 case EMenu.Class:
                     {
                         CSettings.CMClass oMClass = (CSettings.CMClass)oaTag[1];
-                        bool bWriteOnly = (bool)oaTag[2];
+                        bool bSelect = (bool)oaTag[2];
                         if (oKeyData == Keys.None)
                         {
-                            if (bWriteOnly)
+                            if (bSelect)
                             {
                                 if (bLeftClick)
                                 {
@@ -343,11 +340,11 @@ namespace RestartNet
                                     // If any property is exactly Exist, meaning present but
                                     // unselected, the right click selects all readable properties.
                                     // Otherwise it clears them.
-                                    bool bSelect = true;
+                                    bool bClear = true;
                                     foreach (EState eStat in oDc.Values)
                                         if (eStat == EState.Exist)
                                         {
-                                            bSelect = false;
+                                            bClear = false;
                                             break;
                                         }
                                     // Starts at index 2 because the first two items of the class
@@ -362,8 +359,8 @@ namespace RestartNet
                                         // their state.
                                         if ((eState & EState.Exist) != 0 && (eState & EState.WriteOnly) == 0)
                                         {
-                                            oDc[sName] = bSelect ? EState.Exist : EState.Exist | EState.Selected;
-                                            oTmi.Checked = !bSelect;
+                                            oDc[sName] = bClear ? EState.Exist : EState.Exist | EState.Selected;
+                                            oTmi.Checked = !bClear;
                                         }
                                     }
                                     return;

@@ -379,31 +379,31 @@ namespace RestartNet
 					// disk. The prompt appears only when there is something to reset and messages
 					// are not suppressed.
 					bool bMain = (oStgsMain.bModified || File.Exists(CSettings.CMain.sPath));
-					bool bExpert = ((oStgsExpert != null && oStgsExpert.bModified) ||
+					bool bExp = ((oStgsExpert != null && oStgsExpert.bModified) ||
 						File.Exists(CSettings.CExpert.sPath));
-					if (!bNoMessage & (bMain | bExpert))
+					if (!bNoMessage & (bMain | bExp))
 					{
 						string sBoth;
 						// こちらは単純にメッセージウインドウで警告
 						sBoth = "初期化して再起動";
-						DialogResult iReturn = eShowMsg((bMain & bExpert ? "主・Expert共":
+						DialogResult oDr = eShowMsg((bMain & bExp ? "主・Expert共":
 							bMain ? "主" : "Expert") + "設定を"+ sBoth +"します。" + 
 							"\r\n\n［はい(Y)］: " + sBoth + 
 							"\r\n［いいえ(N)］: 単に再起動" +
 							"\r\n［キャンセル］: 中止" , 
 							MessageBoxButtons.YesNoCancel,
 							MessageBoxIcon.Asterisk);
-						if (iReturn != DialogResult.Yes)
+						if (oDr != DialogResult.Yes)
 						{
 							// No restarts without resetting, and Cancel aborts the whole action.
-							if (iReturn == DialogResult.No)
-								bMain = bExpert = false;
+							if (oDr == DialogResult.No)
+								bMain = bExp = false;
 							else
 								return;
 						}
 					}
 					// （常時再起動）
-					if (bRestartApplicatin(bMain, bExpert))
+					if (bRestartApplicatin(bMain, bExp))
 						System.Windows.Forms.Application.Exit();
 					return;
 

@@ -667,18 +667,18 @@ namespace RestartNet {
         if (bInitial) {
           CWait.iCurrent += 2;
           oMenu.Items.Add(new ToolStripSeparator());
-          ToolStripMenuItem test01 = (ToolStripMenuItem)oMenu.Items.Add("表示するクラスと項目(&Q)");
+          ToolStripMenuItem oToolStripMenuItemClass = (ToolStripMenuItem)oMenu.Items.Add("表示するクラスと項目(&Q)");
 
-          ToolStripDropDownMenu test02 = (ToolStripDropDownMenu)test01.DropDown;
-          test02.ShowImageMargin = false;
-          test02.PreviewKeyDown += DropDownMenuPreviewKeyDown;
+          ToolStripDropDownMenu oToolStripDropDownMenuClass = (ToolStripDropDownMenu)oToolStripMenuItemClass.DropDown;
+          oToolStripDropDownMenuClass.ShowImageMargin = false;
+          oToolStripDropDownMenuClass.PreviewKeyDown += DropDownMenuPreviewKeyDown;
 
           // In the expert submenu the numbering starts at 1 because of the pre-increment.
           iCount = 0;
           foreach (CSettings.CMClass cmValue in oaCMClass) {
             if (cmValue != null && (cmValue.eState & EState.Exist) != 0) {
               CWait.iCurrent++;
-              oToolStripMenuItem = (ToolStripMenuItem)test01.DropDownItems.Add(cmValue.oCmc.sName + sSc(++iCount));
+              oToolStripMenuItem = (ToolStripMenuItem)oToolStripMenuItemClass.DropDownItems.Add(cmValue.oCmc.sName + sSc(++iCount));
               oToolStripMenuItem.MouseUp += oMenuItemMouseUp;
               oToolStripMenuItem.Tag = new object[] { EMenu.ShowValue, cmValue, true, false };
             }

@@ -602,7 +602,7 @@ using Microsoft.WindowsAPICodePack.Net;
             bool bNetOK = false;
             string sCommand = eCmd.ToString();
             ManagementObject oMo = null;
-            bool bIP4of6notFilled = false;
+            bool bAnd = false;
 
             if (eCmd != ECommand.None && eNetS != ENetState.Never)
             {
@@ -611,9 +611,9 @@ using Microsoft.WindowsAPICodePack.Net;
                 // The stored interface state is refreshed only when a condition has to be checked.
                 // With ENetState.Any, bNetState returns true without reading it.
                 if (eNetS != ENetState.Any) UpdateInterface(sGuid, oMo);
-                // bIP4of6notFilled is always false here, so conditions are combined in OR mode and
+                // bAnd is always false here, so conditions are combined in OR mode and
                 // logged with the "|" joiner.
-                bNetOK = bNetState(sGuid, eNetS, out eNetResult, bIP4of6notFilled);
+                bNetOK = bNetState(sGuid, eNetS, out eNetResult, bAnd);
                 if (bNetOK)
                 {
                     if (oMo == null)
@@ -687,7 +687,7 @@ using Microsoft.WindowsAPICodePack.Net;
                     }
                     WriteLog(string.Format(
                         bNetOK ? "{0}する, 条件:{1}, 状態:{2}, {3}, {4}\r\n{5}" : "{0}する, 条件:{1}, 状態:{2}, {3}\r\n{5}",
-                        saCommand[(int)eCmd], sNetState(eNetS, bIP4of6notFilled), sNetState(eNetResult, default), bNetOK ? "実行" : "実行しない", sReturn == null ? "成功" : "失敗", sName
+                        saCommand[(int)eCmd], sNetState(eNetS, bAnd), sNetState(eNetResult, default), bNetOK ? "実行" : "実行しない", sReturn == null ? "成功" : "失敗", sName
                     ));
                 }
             }
