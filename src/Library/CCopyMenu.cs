@@ -232,7 +232,7 @@ namespace Library {
             // Strips mnemonic markers. "&&" is parked as "\0" so that single "&" can be removed,
             // then it is restored, so "Save && E&xit" becomes "Save & Exit". Continuation lines of
             // multi-line text also get the depth prefix.
-            string sLine = sDep + sDsbld + sCheck + oItem.Text.Replace("&&", "\0").Replace("&", "").Replace("\0", "&").Replace("\r\n", "\r\n" + sDep); ;
+            string sLine = sDep + sDsbld + sCheck + oItem.Text.Replace("&&", "\0").Replace("&", "").Replace("\0", "&").Replace("\r\n", "\r\n" + sDep);
             if (sTooltip != null && !string.IsNullOrEmpty(oItem.ToolTipText)) {
                 // Every tooltip line is prefixed with the depth and sTooltip.
                 sLine += "\r\n" + sDep + sTooltip + oItem.ToolTipText.Replace("\r\n", "\r\n" + sDep + sTooltip);

@@ -147,9 +147,9 @@ namespace RestartNet
 		/// A null caption falls back to the program name.
 		/// </summary>
 		internal static DialogResult eShowMsg(string sMsg)
-			{ return eShowMsg(sMsg, (string)null, MessageBoxButtons.OK, MessageBoxIcon.Information); }
+			{ return eShowMsg(sMsg, null, MessageBoxButtons.OK, MessageBoxIcon.Information); }
 		static DialogResult eShowMsg(string sMsg, MessageBoxButtons eBtn, MessageBoxIcon eIcon)
-			{ return eShowMsg(sMsg, (string)null, eBtn, eIcon); }
+			{ return eShowMsg(sMsg, null, eBtn, eIcon); }
 		static DialogResult eShowMsg(string sMsg, string sCaption, MessageBoxButtons eBtn, MessageBoxIcon eIcon)
 			{ return MessageBox.Show(sMsg, sCaption != null ? sCaption : sMyName, eBtn, eIcon); }
 

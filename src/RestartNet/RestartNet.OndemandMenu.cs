@@ -293,7 +293,7 @@ namespace RestartNet
 					foreach (CSettings.CMClass oCM in oaCMClass)
 					{
 						if (oCM != null)
-							oCM.bUpdate = true;;
+							oCM.bUpdate = true;
 					}
 					oStgsExpert.bModified = true;
 					return;
@@ -302,7 +302,7 @@ namespace RestartNet
 					foreach (CSettings.CMClass oCM in oaCMClass)
 					{
 						if (oCM != null)
-							oCM.bUpdate = true;;
+							oCM.bUpdate = true;
 					}
 					oStgsExpert.bModified = true;
 					oNullText.Enabled = !oStgsExpert.bHideNullValue || !oStgsExpert.bHideNullId;
@@ -312,7 +312,7 @@ namespace RestartNet
 					foreach (CSettings.CMClass oCM in oaCMClass)
 					{
 						if (oCM != null)
-							oCM.bUpdate = true;;
+							oCM.bUpdate = true;
 					}
 					oStgsExpert.bModified = true;
 					oNullText.Enabled = !oStgsExpert.bHideNullValue || !oStgsExpert.bHideNullId;
@@ -404,7 +404,7 @@ namespace RestartNet
 					}
 					// （常時再起動）
 					if (bRestartApplicatin(bMain, bExp))
-						System.Windows.Forms.Application.Exit();
+						Application.Exit();
 					return;
 
 				case "メニュー拡張(&E)":
@@ -428,7 +428,7 @@ namespace RestartNet
 				case "終了(&X)":
 					oMenu.Close();
 					iReturn = 0;
-					System.Windows.Forms.Application.Exit();
+					Application.Exit();
 					return;
 			}
 		}

@@ -52,7 +52,7 @@ namespace RestartNet {
         if (eMenuUpdate == EMenuUpdate.None) return;
       }
       if (bInitial) {
-        CWait.iCurrent += (3);
+        CWait.iCurrent += 3;
         // The top item is the menu title. The suffix is appended to the base title text.
         oToolStripMenuItemParent = (ToolStripMenuItem)oMenu.Items.Add("設定" + sTitleTail);
         SetMenuTitle(oToolStripMenuItemParent, false);
@@ -89,7 +89,7 @@ namespace RestartNet {
         // reuse them. The tooltip reports the fetch time so the user knows how old the sample
         // values are.
         if (iSamplesMax > 0 && oCmcMna.oMoc == null) {
-          oCmcMna.oMoc = (ManagementObjectCollection)oCmcMna.oMc.GetInstances();
+          oCmcMna.oMoc = oCmcMna.oMc.GetInstances();
           oCmcMna.dtMoc = DateTime.Now;
         }
         // bExceeded is cleared once for the whole property loop, not per property. Once any
@@ -126,14 +126,13 @@ namespace RestartNet {
             }
             oToolStripDropDownMenu = (ToolStripDropDownMenu)oToolStripMenuItem.DropDown;
             oToolStripDropDownMenu.ShowImageMargin = false;
-            oToolStripDropDownMenu.ShowImageMargin = false;
             // A reused item already has the handler, so it is taken off before it is added.
             oToolStripDropDownMenu.PreviewKeyDown -= DropDownMenuPreviewKeyDown;
             oToolStripDropDownMenu.PreviewKeyDown += DropDownMenuPreviewKeyDown;
             // Id プロパティ値のサンプル
             if (iSamplesMax > 0) {
               iLength = 0;
-              foreach(ManagementBaseObject oMbo2 in (ManagementObjectCollection)oCmcMna.oMoc) {
+              foreach(ManagementBaseObject oMbo2 in oCmcMna.oMoc) {
                 oMo = (ManagementObject)oMbo2;
                 sPropValue = sPropertyValue(oMo, sText);
                 if (sPropValue != null) {
@@ -271,7 +270,7 @@ namespace RestartNet {
         iIndex = 0;
         // The first character of each pattern is a kind code read by AddCopyDepthItem. The rest is
         // literal text or a format string whose {0} receives a number.
-        AddCopyDepthItem(oToolStripMenuItem, "タブ", @"R" + "\t", iIndex++);
+        AddCopyDepthItem(oToolStripMenuItem, "タブ", "R\t", iIndex++);
         foreach (int iDepth in new int[] {1, 2, 4, 8}) {
           AddCopyDepthItem(oToolStripMenuItem, "スペース x " + iDepth.ToString(), "R" + new string(' ', iDepth), iIndex++);
         }
@@ -617,7 +616,6 @@ namespace RestartNet {
         bFound = false;
         // A negative stored interval is shown as 0.
         iSamplesMax = (oStgsMain.iWaitUpdateInterval < 0 ? 0 : oStgsMain.iWaitUpdateInterval);
-        iCount = 0;
         for (iIndex = 0; iIndex < iaSample.Length; iIndex++) {
           CWait.iCurrent++;
           iSample = iaSample[iIndex];
@@ -841,7 +839,7 @@ namespace RestartNet {
         iCount++;
       }
       if (bInitial) {
-        CWait.iCurrent += (3);
+        CWait.iCurrent += 3;
         oMenu.Items.Add(new ToolStripSeparator());
         oToolStripMenuItem = (ToolStripMenuItem)oMenu.Items.Add("メニュー拡張(&E)");
         oToolStripMenuItem.Checked = oStgsMain.bExtendMenu;

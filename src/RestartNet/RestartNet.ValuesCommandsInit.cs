@@ -41,7 +41,7 @@ using Microsoft.WindowsAPICodePack.Net;
         }
         static void MenuClassValue(CSettings.CMClass oMClass, bool bUpdate, bool bSelect)
         {
-            string sName, sId;
+            string sId;
             bool bHideNullId, bHideNullVal;
             ContextMenuStrip oCMenu;
             ToolStripMenuItem oMi = null;
@@ -49,7 +49,6 @@ using Microsoft.WindowsAPICodePack.Net;
             bool bNameOnly;
 
 
-            sName = oMClass.oCmc.sName;
             sId = oMClass.sIdentifier;
             bHideNullId = oStgsExpert.bHideNullId;
             bHideNullVal = oStgsExpert.bHideNullValue;
@@ -226,13 +225,12 @@ using Microsoft.WindowsAPICodePack.Net;
                 return;
             }
 
-            string sName, sId;
+            string sId;
             bool bHideNullId, bHideNullVal;
             int iMi, iMis, iDDIs;
             ContextMenuStrip oCMenu;
             ToolStripMenuItem oMi;
 
-            sName = oMClass.oCmc.sName;
             sId = oMClass.sIdentifier;
             bHideNullId = oStgsExpert.bHideNullId;
             bHideNullVal = oStgsExpert.bHideNullValue;
@@ -427,7 +425,7 @@ using Microsoft.WindowsAPICodePack.Net;
                 else
                 if (oOriginal is DateTime)
                 {
-                    sRet = (((DateTime)oOriginal)).ToString("yyyy/MM/dd (ddd) HH:mm:ss.fff");
+                    sRet = ((DateTime)oOriginal).ToString("yyyy/MM/dd (ddd) HH:mm:ss.fff");
                 }
                 else
                 if (oOriginal is string[])
@@ -442,7 +440,7 @@ using Microsoft.WindowsAPICodePack.Net;
                     UInt16[] oNum;
                     string[] asVal;
 
-                    oNum = ((UInt16[])oOriginal);
+                    oNum = (UInt16[])oOriginal;
                     asVal = new string[oNum.Length];
                     for (int i = 0; i < oNum.Length; i++)
                     {
@@ -456,7 +454,7 @@ using Microsoft.WindowsAPICodePack.Net;
                     UInt32[] oNum;
                     string[] asVal;
 
-                    oNum = ((UInt32[])oOriginal);
+                    oNum = (UInt32[])oOriginal;
                     asVal = new string[oNum.Length];
                     for (int i = 0; i < oNum.Length; i++)
                     {
@@ -470,7 +468,7 @@ using Microsoft.WindowsAPICodePack.Net;
                     UInt64[] oNum;
                     string[] asVal;
 
-                    oNum = ((UInt64[])oOriginal);
+                    oNum = (UInt64[])oOriginal;
                     asVal = new string[oNum.Length];
                     for (int i = 0; i < oNum.Length; i++)
                     {
@@ -496,8 +494,8 @@ using Microsoft.WindowsAPICodePack.Net;
 
             // Forced execution ignores the state condition, so every shown adapter can be clicked.
             eEnabledTmp = oStgsMain.bExecuteForce ? ENetState.Any : eEnabled;
-            // When forced, the mask is -1024 rather than 1, so it is never 0.
-            eMask = (ENetState)(oStgsMain.bExecuteForce ? -(1 << 10) : 1);
+            // When forced, the mask is Never rather than 1, so it is never 0.
+            eMask = oStgsMain.bExecuteForce ? ENetState.Never : (ENetState)1;
             if (bFirst)
             {
                 oMi = (ToolStripMenuItem)oMenu.Items.Add(sText);
@@ -687,7 +685,7 @@ using Microsoft.WindowsAPICodePack.Net;
                     }
                     WriteLog(string.Format(
                         bNetOK ? "{0}する, 条件:{1}, 状態:{2}, {3}, {4}\r\n{5}" : "{0}する, 条件:{1}, 状態:{2}, {3}\r\n{5}",
-                        saCommand[(int)eCmd], sNetState(eNetS, bAnd), sNetState(eNetResult, default), bNetOK ? "実行" : "実行しない", sReturn == null ? "成功" : "失敗", sName
+                        saCommand[(int)eCmd], sNetState(eNetS, bAnd), sNetState(eNetResult, null), bNetOK ? "実行" : "実行しない", sReturn == null ? "成功" : "失敗", sName
                     ));
                 }
             }
@@ -702,7 +700,7 @@ using Microsoft.WindowsAPICodePack.Net;
                 }
                 // NoAction means the command was not run, because the condition or the
                 // confirmation did not allow it.
-                var eResume = bNetOK ? (sReturn == null ? EResume.Success : EResume.Fail) : EResume.NoAction;
+                EResume eResume = bNetOK ? (sReturn == null ? EResume.Success : EResume.Fail) : EResume.NoAction;
                 loLog.Add(new CResumeLog { dtDate = DateTime.Now, eNetResult = eNetResult, eResume = eResume });
             }
             return sReturn == null;
@@ -721,10 +719,8 @@ using Microsoft.WindowsAPICodePack.Net;
                 return false;
             }
 
-            bool bRet;
             CSettings.CInterface oInfo;
 
-            bRet = false;
             // The indexer throws if sGuid is not in dcInterface, so the caller must pass a GUID
             // that is already listed.
             oInfo = oStgsMain.dcInterface[sGuid];
@@ -785,8 +781,7 @@ using Microsoft.WindowsAPICodePack.Net;
                 }
             }
 
-            bRet = bANDorOR;
-            return bRet;
+            return bANDorOR;
         }
         static string sNetState(ENetState e, bool? bAnd)
         {

@@ -650,7 +650,6 @@ namespace RestartNet {
 			dcCMenuCancel.Add (oMenu, new ToolStripDropDownCloseReason [] { ToolStripDropDownCloseReason.ItemClicked });
 
 			// 復帰メニュー
-			oMenu.ShowImageMargin = false;
 			ToolStripItem oTsi = oMenu.Items.Add ("Resume" + sTitleTail);
 			SetMenuTitle (oTsi, false);
 			oMenu.Items.Add ("直ぐに強制的に実行(&R)");
@@ -779,7 +778,7 @@ namespace RestartNet {
 			Icon oIcon = null;
 			if (File.Exists (sPath)) {
 				try {
-					oIcon = new Icon (sPath, ciRestartLogMax, ciRestartLogMax);
+					oIcon = new Icon (sPath, 16, 16);
 				} catch (Exception e) {
 					oIcon = null;
 					if (bLogOrMsg) {
