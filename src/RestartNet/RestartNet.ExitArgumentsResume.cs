@@ -67,7 +67,7 @@ namespace RestartNet
 			if (oMutex != null)
 				oMutex.Close();
 
-			// ----- Liberate BackgroudWorker.
+			// ----- Liberate BackgroundWorker.
 			if (oBkWorker != null) {
 				if (oBkWorker.IsBusy && oBkWorker.WorkerSupportsCancellation)
 					oBkWorker.CancelAsync();
@@ -118,7 +118,7 @@ namespace RestartNet
 				}
 			}
 
-			// ----- Liberate ManagementEventWatcher.
+			// ----- Liberate ManagementClass.
 			for (int i = 0; i < oaCmc.Length; i++) {
 				CManagementClass oCmc = oaCmc[i];
 				if (oCmc != null) {
@@ -138,9 +138,6 @@ namespace RestartNet
 			if (oStgsMain.bMenuItemDispose)
 				MenuDisposeItems(oM);
 			oM.Dispose();
-			// This clears only the parameter; the caller's field still refers to the disposed
-			// menu.
-			oM = null;
 		}
 
 		/// <summary>

@@ -543,8 +543,8 @@ namespace RestartNet
                 }
                 return null;
             }
-            DataContractSerializer oSt_Ser = new DataContractSerializer(oType);
-            object oSt_Load;
+            DataContractSerializer oSerializer = new DataContractSerializer(oType);
+            object oLoaded;
             XmlReader oXmlR;
             try
             {
@@ -556,7 +556,7 @@ namespace RestartNet
             }
             try
             {
-                oSt_Load = oSt_Ser.ReadObject(oXmlR);
+                oLoaded = oSerializer.ReadObject(oXmlR);
             }
             catch
             {
@@ -566,7 +566,7 @@ namespace RestartNet
             {
                 oXmlR.Close();
             }
-            return oSt_Load;
+            return oLoaded;
         }
         /// <summary>
         /// UTF-8 with a byte order mark.
@@ -594,7 +594,7 @@ namespace RestartNet
                     }
                 }
             }
-            DataContractSerializer oSt_Ser = new DataContractSerializer(oSettings.GetType());
+            DataContractSerializer oSerializer = new DataContractSerializer(oSettings.GetType());
             XmlWriterSettings oXmlSettings = new XmlWriterSettings();
             oXmlSettings.Encoding = oEncoding;
             XmlWriter oXmlW;
@@ -609,7 +609,7 @@ namespace RestartNet
             }
             try
             {
-                oSt_Ser.WriteObject(oXmlW, oSettings);
+                oSerializer.WriteObject(oXmlW, oSettings);
             }
             catch (Exception oE)
             {

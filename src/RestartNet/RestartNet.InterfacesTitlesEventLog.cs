@@ -343,7 +343,7 @@ namespace RestartNet
                 oMoWnac.Dispose();
             }
 
-            // Win32_PnPEntity
+            // CIM_LogicalDevice
             bool               bNet     = false;
             ManagementObject   oMoCld   = null;
 
@@ -439,9 +439,9 @@ namespace RestartNet
         {
             // Adapters are re-queried when the caller asks for it, when the settings require it
             // every time, or when a refresh is pending.
-            bool bChecked = bUpdate  ||  oStgsMain.bUpdateEachTime || bUpdateIfReq;
+            bool bRequery = bUpdate  ||  oStgsMain.bUpdateEachTime || bUpdateIfReq;
 
-            if (bChecked) CWait.Show("ネットワーク調査中です。\r\nお待ちください。");
+            if (bRequery) CWait.Show("ネットワーク調査中です。\r\nお待ちください。");
 
             if (oMenuIf == null)
             {   // 作成
@@ -468,7 +468,7 @@ namespace RestartNet
             }
 
             int iIndex = 0;
-            if (bChecked) UpdateInterface();
+            if (bRequery) UpdateInterface();
 
             foreach (var oEntry in oStgsMain.dcInterface)
             {
@@ -485,7 +485,7 @@ namespace RestartNet
                 AddMenuNetState(oEntry, oItem, true);
             }
 
-            if (bChecked) CWait.Close();
+            if (bRequery) CWait.Close();
 
             ShowContextMenu(oMenuIf);
         }

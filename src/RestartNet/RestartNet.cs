@@ -48,8 +48,8 @@ namespace RestartNet {
 		private static CManagementClass oCmcWna;					//	Win32_NetworkAdapter クラス
 		private static CManagementClass oCmcWnac;					//	Win32_NetworkAdapterConfiguration クラス
 		private static CManagementClass oCmcWnc;					//	Win32_NetworkConnection クラス
-		private static CManagementClass oCmcCld;					//	Win32_ComputerSystem クラス
-		private static CManagementClass oCmcCnp;					//	Win32_CurrentNetworkPorts クラス
+		private static CManagementClass oCmcCld;					//	CIM_LogicalDevice クラス
+		private static CManagementClass oCmcCnp;					//	CIM_NetworkPort クラス
 		private static CManagementClass[] oaCmc;					//	スリープ時にカットオフするもの
 		private static CSettings.CMClass[] oaCMClass;				//	ドロップダウンメニュー用
 
